@@ -25,7 +25,10 @@ namespace Tests
             // The mod's assemblies are the ones this test project references, as the game loads each once.
             _ = new[] { typeof(CommonRadar.Radar), typeof(CyborgMech.CyborgMech), typeof(Ixdevel.Ixdevel), typeof(ValkyrieHelmet.Sacrifice) };
             Game.Start(Root);
+            Verse.Rand.random = new Random(1);
         }
+
+        public static Verse.Thing Thing(int id) => Game.Things.Find(t => t.thingIDNumber == id);
 
         public static string Run(params string[] commands)
         {

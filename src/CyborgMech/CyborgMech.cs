@@ -1124,7 +1124,9 @@ namespace CyborgMech
             IEnumerable<Hediff> tendableNonInjuryNonMissingPartHediffs = this.health.hediffSet.GetTendableNonInjuryNonMissingPartHediffs();
             if ((tendableNonInjuryNonMissingPartHediffs != null) && tendableNonInjuryNonMissingPartHediffs.Count<Hediff>() > 0)
             {
-                foreach (Hediff hediff in tendableNonInjuryNonMissingPartHediffs)
+                // ToList copies the set first because the loop removes entries from the hediff list
+                // it was drawn from.
+                foreach (Hediff hediff in tendableNonInjuryNonMissingPartHediffs.ToList())
                 {
                     if (hediff.def == HediffDefOf.Anesthetic)
                     {
@@ -1133,8 +1135,6 @@ namespace CyborgMech
                     }
 
                     hediff.DirectHeal(100.0f);
-                    // Items are removed from hediffs while a query over that same list is still
-                    // being enumerated.
                     this.health.hediffSet.hediffs.Remove(hediff);
                     this.health.Notify_HediffChanged(hediff);
 

@@ -204,7 +204,8 @@ namespace StandIn
             Report($"  hediffs: {List(p.health.hediffSet.hediffs)}; thoughts: {List(p.needs.mood?.thoughts.thoughts.Select(x => x.defName))}");
             if (p.story != null)
                 Report($"  traits: {List(p.story.traits.allTraits.Select(x => x.def.defName))}; backstories: {p.story.childhood?.uniqueSaveKey} / {p.story.adulthood?.uniqueSaveKey}; hair {p.story.hairDef?.defName} {p.story.hairColor}; skills: {List(p.skills.skills)}");
-            Report($"  apparel: {List(p.apparel.WornApparel.Select(x => x + (x.TryGetQuality(out var q) ? " " + q : "")))}; equipment: {p.equipment.Primary?.ToString() ?? "none"}; inventory: {List(p.inventory.container.things.Select(x => $"{x.def.defName} x{x.stackCount}"))}; carrying: {p.carriedThing?.ToString() ?? "none"}");
+            string Q(Thing x) => x + (x.TryGetQuality(out var q) ? " " + q : "");
+            Report($"  apparel: {List(p.apparel.WornApparel.Select(Q))}; equipment: {(p.equipment.Primary == null ? "none" : Q(p.equipment.Primary))}; inventory: {List(p.inventory.container.things.Select(x => $"{x.def.defName} x{x.stackCount}"))}; carrying: {p.carriedThing?.ToString() ?? "none"}");
             Report($"  graphics: {List(p.Drawer.renderer.graphics.All)}");
         }
     }

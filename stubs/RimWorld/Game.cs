@@ -131,6 +131,7 @@ namespace StandIn
             foreach (var t in Things.ToList()) DeSpawn(t);
             grid.Clear(); reservations.Clear(); Lords.Clear(); Find.MapConditionManager.active.Clear();
             Ticks = 0;
+            NextId = 1;
         }
 
         /// <summary>Loads the game's own Core and the mod in the folder as the game does; each failure is an error line.</summary>

@@ -88,8 +88,9 @@ namespace RimWorld
 
     public class CompQuality : ThingComp
     {
-        private QualityCategory quality = QualityCategory.Normal;
+        private QualityCategory quality;
         public QualityCategory Quality => quality;
+        internal override void Initialize() => quality = (QualityCategory)Rand.RangeInclusive(0, 8);
         public void SetQuality(QualityCategory q, ArtGenerationContext source = ArtGenerationContext.Outsider) => quality = q;
         internal override void PostExposeData() => Scribe_Values.LookValue(ref quality, "quality", QualityCategory.Normal);
         internal override string CompInspectString() => "quality " + quality;
@@ -111,14 +112,28 @@ namespace RimWorld
         internal override string CompInspectString() => $"power {(powerOn ? "on" : "off")}, {powerOutput} W";
     }
 
-    /// <summary>Manned while a pawn doing its ManTurret job stood at it this tick or the last.</summary>
+    /// <summary>
+    /// Manned while a pawn doing its ManTurret job stood at it this tick or the last; the answer
+    /// holds for the rest of the tick once asked.
+    /// </summary>
     public class CompMannable : ThingComp
     {
-        private Pawn manningPawn;
-        private int lastManTick = -99;
+        private Pawn manningPawn, answer;
+        private int lastManTick = -99, answerTick = -1;
         internal void ManForATick(Pawn p) { manningPawn = p; lastManTick = Game.Ticks; }
-        public bool MannedNow => manningPawn != null && Game.Ticks - lastManTick <= 1 && manningPawn.CurJob?.def == JobDefOf.ManTurret;
-        public Pawn ManningPawn => MannedNow ? manningPawn : null;
+        public bool MannedNow => ManningPawn != null;
+        public Pawn ManningPawn
+        {
+            get
+            {
+                if (answerTick != Game.Ticks)
+                {
+                    answerTick = Game.Ticks;
+                    answer = Game.Ticks - lastManTick <= 1 && manningPawn?.CurJob?.def == JobDefOf.ManTurret ? manningPawn : null;
+                }
+                return answer;
+            }
+        }
         internal override string CompInspectString() => MannedNow ? "manned by " + manningPawn : "not manned";
     }
 
