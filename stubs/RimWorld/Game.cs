@@ -37,9 +37,9 @@ namespace StandIn
         public static void Report(string line) => Out.WriteLine(line);
 
         /// <summary>Motes, sounds and drawing while ticking are counted and summed up after the ticks.</summary>
-        internal static void Count(string key)
+        internal static void Count(string key, string where = "")
         {
-            if (!counting) { Report(key); return; }
+            if (!counting) { Report(key + where); return; }
             counts.TryGetValue(key, out int n);
             counts[key] = n + 1;
         }

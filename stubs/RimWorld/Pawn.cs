@@ -57,7 +57,7 @@ namespace Verse
             if (place && !t.Destroyed) GenPlace.TryPlaceThing(t, Position, ThingPlaceMode.Near, out _);
         }
 
-        public override void DrawAt(Vector3 drawLoc) => Game.Count($"draw {string.Join(", ", Drawer.renderer.graphics.All)} at {drawLoc}");
+        public override void DrawAt(Vector3 drawLoc) => Game.Count("draw " + string.Join(", ", Drawer.renderer.graphics.All), " at " + drawLoc);
 
         public override void SpawnSetup()
         {

@@ -647,14 +647,14 @@ namespace RimWorld
             return false;
         }
 
-        /// <summary>A passable cell within 40 of the map's centre, at least the distance from every colony pawn and building.</summary>
+        /// <summary>A passable cell near the map's centre (within 40, then farther), at least the distance from every colony pawn and building.</summary>
         public static bool TryFindRandomCellOutsideColonyNearTheCenterOfTheMap(IntVec3 pos, float minDistToColony, out IntVec3 result)
         {
             var colony = Game.Things.Where(t => t.Faction?.def == FactionDefOf.Colony).Select(t => t.Position).ToList();
             var center = new IntVec3(Game.Size / 2, 0, Game.Size / 2);
             for (int i = 0; i < 200; i++)
             {
-                result = CellFinder.RandomClosewalkCellNear(center, 40);
+                result = CellFinder.RandomClosewalkCellNear(center, 40 + i / 2);
                 var c = result;
                 if (!c.Impassable() && colony.All(p => !p.InHorDistOf(c, minDistToColony))) return true;
             }

@@ -16,7 +16,7 @@ namespace Verse
         public int stackCount = 1;
         internal IntVec3 position;
         internal Rot4 rotation;
-        internal int hitPoints = -1;
+        internal int hitPoints;
         internal ThingDef stuff;
         internal Faction faction;
         internal bool spawned, destroyed, forbidden;
@@ -31,7 +31,7 @@ namespace Verse
         public Vector3 DrawPos => position.ToVector3Shifted();
         public Faction Faction => faction;
         public void SetFactionDirect(Faction f) => faction = f;
-        public int HitPoints { get => hitPoints < 0 ? MaxHitPoints : hitPoints; set => hitPoints = value; }
+        public int HitPoints { get => hitPoints; set => hitPoints = value; }
         public int MaxHitPoints => def.maxHitPoints;
         public ThingDef Stuff => stuff;
         public virtual float MarketValue => def.marketValue * stackCount;
@@ -50,7 +50,7 @@ namespace Verse
             Scribe_Values.LookValue(ref thingIDNumber, "id");
             Scribe_Values.LookValue(ref position, "pos");
             Scribe_Values.LookValue(ref rotation, "rot");
-            Scribe_Values.LookValue(ref hitPoints, "health", -1);
+            Scribe_Values.LookValue(ref hitPoints, "health");
             Scribe_Values.LookValue(ref stackCount, "stackCount", 1);
             Scribe_Defs.LookDef(ref stuff, "stuff");
             Scribe_Values.LookValue(ref forbidden, "forbidden");
@@ -72,7 +72,7 @@ namespace Verse
         public virtual IEnumerable<FloatMenuOption> GetFloatMenuOptions(Pawn selPawn) { yield break; }
         public virtual string GetInspectString() => "";
         public virtual void Draw() => DrawAt(DrawPos);
-        public virtual void DrawAt(Vector3 drawLoc) => Game.Count($"draw {def.graphicData?.Graphic} at {drawLoc}");
+        public virtual void DrawAt(Vector3 drawLoc) => Game.Count($"draw {def.graphicData?.Graphic}", " at " + drawLoc);
 
         public virtual void PreApplyDamage(DamageInfo dinfo, out bool absorbed) { absorbed = false; }
 

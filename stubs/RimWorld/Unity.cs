@@ -75,7 +75,7 @@ namespace UnityEngine
     {
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material mat, int layer)
         {
-            StandIn.Game.Count("draw mesh " + mat?.path + " at " + matrix.position);
+            StandIn.Game.Count("draw mesh " + mat?.path, " at " + matrix.position);
         }
     }
 

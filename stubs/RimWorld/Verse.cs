@@ -205,6 +205,7 @@ namespace Verse
             var t = (Thing)Activator.CreateInstance(def.thingClass ?? typeof(Thing));
             t.def = def;
             t.stuff = stuff;
+            t.hitPoints = def.maxHitPoints;
             t.thingIDNumber = Game.NextId++;
             if (t is ThingWithComps twc) twc.InitializeComps();
             t.PostMake();
