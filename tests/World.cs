@@ -30,6 +30,17 @@ namespace Tests
 
         public static Verse.Thing Thing(int id) => Game.Things.Find(t => t.thingIDNumber == id);
 
+        /// <summary>Makes Rand give these values in turn (Value, and Range through them), then 0.5.</summary>
+        public static void Roll(params double[] values) => Verse.Rand.random = new Rolls(values);
+
+        private class Rolls : Random
+        {
+            private readonly System.Collections.Generic.Queue<double> values;
+            public Rolls(double[] values) { this.values = new System.Collections.Generic.Queue<double>(values); }
+            public override double NextDouble() => values.Count > 0 ? values.Dequeue() : 0.5;
+            public override int Next(int min, int max) => min + (int)(NextDouble() * (max - min));
+        }
+
         public static string Run(params string[] commands)
         {
             var output = new StringWriter();
