@@ -1,5 +1,4 @@
 using System.IO;
-using StandIn;
 using Xunit;
 
 namespace Tests
@@ -10,7 +9,7 @@ namespace Tests
         public void The_mod_loads_without_errors_and_a_save_loads_back_the_same_things()
         {
             World.Fresh();
-            Assert.Empty(Game.Errors);
+            Assert.Empty(World.LoadErrors);
             string file = Path.Combine(Path.GetTempPath(), "start-test.xml");
             World.Run("pawn Colonist 10 10 colony female 25", "pawn Colonist 12 10 colony male 40", "spawn Gold 14 10 30", "tick 200");
             string before = World.Run("look");

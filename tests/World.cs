@@ -12,6 +12,9 @@ namespace Tests
     {
         public static readonly string Root = FindRoot();
 
+        /// <summary>The errors the first load of the mod reported.</summary>
+        public static string[] LoadErrors;
+
         private static string FindRoot()
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
@@ -24,7 +27,10 @@ namespace Tests
         {
             // The mod's assemblies are the ones this test project references, as the game loads each once.
             _ = new[] { typeof(CommonRadar.Radar), typeof(CyborgMech.CyborgMech), typeof(Ixdevel.Ixdevel), typeof(ValkyrieHelmet.Sacrifice) };
+            bool first = LoadErrors == null;
             Game.Start(Root);
+            if (first) LoadErrors = Game.Errors.ToArray();
+            Game.Errors.Clear();
             Verse.Rand.random = new Random(1);
         }
 
