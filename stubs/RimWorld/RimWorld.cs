@@ -32,6 +32,11 @@ namespace RimWorld
     {
         public Pawn wearer;
         public virtual IEnumerable<Gizmo> GetWornGizmos() { yield break; }
+        public override void Destroy(DestroyMode mode = DestroyMode.Vanish)
+        {
+            wearer?.apparel.Remove(this);
+            base.Destroy(mode);
+        }
     }
 
     public class Building_Casket : Building
@@ -350,7 +355,7 @@ namespace RimWorld
             pawn.Drawer.renderer.graphics.ResolveApparelGraphics();
         }
 
-        private void Remove(Apparel a)
+        internal void Remove(Apparel a)
         {
             worn.Remove(a);
             a.wearer = null;
