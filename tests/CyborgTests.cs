@@ -93,14 +93,16 @@ namespace Tests
             Assert.Empty(c.apparel.WornApparel);
             Assert.InRange(c.needs.rest.CurLevel, 0.14f + 0.09f * (quality + 2), 0.15f + 0.09f * (quality + 2));
 
+            c.needs.rest.CurLevel = 0.25f;
+            World.Run("tick 25");
+            Assert.Equal(JobDefOf.LayDown, c.CurJob.def);
             c.needs.rest.CurLevel = 0.14f;
             c.needs.joy.CurLevel = 0.1f;
             World.Run("tick 25");
             Assert.True(c.graphicHueActive);
             Assert.Same(Cyborg.nakedHeadGraphicHue, c.Drawer.renderer.graphics.headGraphic);
             Assert.Equal(0.4f, c.needs.joy.CurLevel, 2);
-            Assert.Equal(JobDefOf.LayDown, c.CurJob.def);
-            World.Run("tick 20");
+            World.Run("tick 10");
             Assert.Equal(World.Thing(2).Position, c.Position);
             float rest = c.needs.rest.CurLevel;
             World.Run("tick 300");

@@ -85,7 +85,7 @@ namespace StandIn
             foreach (var t in reservations.Where(r => r.Value == p).Select(r => r.Key).ToList()) reservations.Remove(t);
         }
 
-        /// <summary>The game's part for an idle pawn: a forced goto, or a raider kidnapping a downed colonist.</summary>
+        /// <summary>The game's part for an idle pawn: a forced goto, a raider kidnapping a downed colonist, or sleep in its own bed.</summary>
         internal static void IdleTick(Pawn p)
         {
             if (p.Downed || p.Drafted) return;
@@ -100,6 +100,7 @@ namespace StandIn
                 var victim = GenClosest.ClosestThing_Global(p.Position, Find.MapPawns.AllPawnsSpawned.Where(o => o.Downed && o.Faction?.def == FactionDefOf.Colony), 15f, o => CanReserve(p, o));
                 if (victim != null) p.jobs.StartJob(new Job(JobDefOf.Kidnap, victim));
             }
+            else if (p.needs.rest.CurLevel < 0.2f && p.ownership.OwnedBed != null) p.jobs.StartJob(new Job(JobDefOf.LayDown, p.ownership.OwnedBed));
         }
 
         internal static void DoTicks(int n)
