@@ -291,11 +291,6 @@ namespace Verse.AI
         protected override IEnumerable<Toil> MakeNewToils() { yield return Toils_Goto.GotoCell(TargetIndex.A, PathEndMode.OnCell); }
     }
 
-    public class JobDriver_Wait : JobDriver
-    {
-        protected override IEnumerable<Toil> MakeNewToils() { yield return new Toil { defaultCompleteMode = ToilCompleteMode.Never }; }
-    }
-
     /// <summary>Walks to the turret's interaction cell and mans it for as long as the job lasts.</summary>
     public class JobDriver_ManTurret : JobDriver
     {
