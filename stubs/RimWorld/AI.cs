@@ -387,7 +387,6 @@ namespace Verse.AI.Group
 {
     public class Lord
     {
-        internal Faction faction;
         internal LordJob curJob;
         internal LordToil curToil;
         internal readonly List<Pawn> ownedPawns = new List<Pawn>();
@@ -423,7 +422,7 @@ namespace Verse.AI.Group
     {
         public static Lord MakeNewLord(Faction f, LordJob job, IEnumerable<Pawn> startingPawns = null)
         {
-            var lord = new Lord { faction = f };
+            var lord = new Lord();
             lord.SetJob(job);
             if (startingPawns != null) lord.ownedPawns.AddRange(startingPawns);
             Game.Lords.Add(lord);

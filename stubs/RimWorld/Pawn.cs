@@ -434,7 +434,6 @@ namespace Verse
             Game.Report($"{pawn} dies");
         }
 
-        private int lastHealTick;
         /// <summary>Tended injuries heal a point every 600 ticks; anesthetic wears off after 3000.</summary>
         internal void HealthTick()
         {
