@@ -232,10 +232,10 @@ namespace Verse
         /// <summary>Places the thing on the nearest standable cell to the center (Near) or on it (Direct).</summary>
         public static bool TryPlaceThing(Thing t, IntVec3 center, ThingPlaceMode mode, out Thing lastResultingThing)
         {
+            bool Free(IntVec3 o) => !o.Impassable() && !Game.ThingsAt(o).Any(x => x.def.category == ThingCategory.Item);
             IntVec3 c = center;
-            for (int r = 0; mode == ThingPlaceMode.Near && r < 10 && (c.Impassable() || Game.ThingsAt(c).Any(o => o.def.category == ThingCategory.Item)); r++)
-                c = Enumerable.Range(0, 40).Select(i => center + new IntVec3(Rand.RangeInclusive(-r - 1, r + 1), 0, Rand.RangeInclusive(-r - 1, r + 1)))
-                    .FirstOrDefault(o => !o.Impassable() && !Game.ThingsAt(o).Any(x => x.def.category == ThingCategory.Item), c);
+            for (int r = 0; mode == ThingPlaceMode.Near && r < 10 && !Free(c); r++)
+                c = Enumerable.Range(0, 40).Select(i => center + new IntVec3(Rand.RangeInclusive(-r - 1, r + 1), 0, Rand.RangeInclusive(-r - 1, r + 1))).FirstOrDefault(Free, c);
             lastResultingThing = t;
             if (!c.InBounds) return false;
             GenSpawn.Spawn(t, c);
