@@ -48,7 +48,7 @@ namespace Tests
             string gizmos = ManBase(pilot);
             var p = (Pawn)World.Thing(1);
             Assert.Equal(new IntVec3(10, 0, 12), p.Position);
-            Assert.Null(p.CurJob);
+            Assert.Equal("Wait", p.CurJob.def.defName);
             Assert.Contains("0: Not ready - Needs power and a fit pilot. [disabled]", gizmos);
         }
 

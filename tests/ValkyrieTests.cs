@@ -36,7 +36,7 @@ namespace Tests
             Assert.Contains("1: Recharging - Dash not ready. [disabled]", World.Run("tick 100", "gizmos 1"));
             World.Run("tick 20", "draft 1 on", "click 1 1", "goto 1 10 30", "tick 1");
             Assert.Equal(new IntVec3(10, 0, 16), v.Position);
-            Assert.Null(v.CurJob);
+            Assert.Equal("Wait", v.CurJob.def.defName);
             World.Run("tick 1");
             Assert.Null(Glower());
 
@@ -75,7 +75,7 @@ namespace Tests
         [Fact]
         public void A_downed_wearer_being_kidnapped_is_killed()
         {
-            var v = Valkyrie("hediff 1 MissingBodyPart LeftLeg", "hediff 1 MissingBodyPart RightLeg", "pawn Colonist 14 10 Pirate");
+            var v = Valkyrie("pawn Colonist 10 11 colony male 30", "hediff 1 MissingBodyPart LeftLeg", "hediff 1 MissingBodyPart RightLeg", "pawn Colonist 14 10 Pirate");
             Assert.Contains("lightning at (10, 10)", World.Run("tick 10"));
             Assert.True(v.Dead);
             Assert.Empty(v.apparel.WornApparel);

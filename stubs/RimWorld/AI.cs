@@ -185,7 +185,7 @@ namespace Verse.AI
         public void StartJob(Job job, JobCondition lastJobEndCondition = JobCondition.None, ThinkNode jobGiver = null, bool resumeCurJobAfterwards = false, bool cancelBusyStances = true, ThinkTreeDef thinkTree = null)
         {
             if (job == null) { Log.Error($"{pawn} was given a null job"); return; }
-            EndCurrentJob(JobCondition.InterruptForced);
+            CleanupCurrentJob();
             curJob = job;
             curDriver = (JobDriver)Activator.CreateInstance(job.def.driverClass);
             curDriver.pawn = pawn;
@@ -194,6 +194,13 @@ namespace Verse.AI
         }
 
         public void EndCurrentJob(JobCondition c)
+        {
+            CleanupCurrentJob();
+            WaitIfIdle();
+        }
+
+        /// <summary>Ends the current job without choosing another.</summary>
+        internal void CleanupCurrentJob()
         {
             if (curJob == null) return;
             curDriver.ended = true;
@@ -204,10 +211,19 @@ namespace Verse.AI
             pawn.DropCarried(true);
         }
 
+        /// <summary>As in the game, a spawned pawn that is up and has nothing else to do waits.</summary>
+        internal void WaitIfIdle()
+        {
+            if (curJob == null && pawn.Spawned && !pawn.Downed && !pawn.Dead) StartJob(new Job(DefDatabase<JobDef>.GetNamed("Wait")));
+        }
+
+        private bool Idle => curDriver == null || curDriver is JobDriver_Wait;
+
         internal void JobTrackerTick()
         {
-            if (curDriver == null) pawn.GetLord()?.curToil?.IdleTick(pawn);
-            if (curDriver == null) Game.IdleTick(pawn);
+            if (Idle) pawn.GetLord()?.curToil?.IdleTick(pawn);
+            if (Idle) Game.IdleTick(pawn);
+            WaitIfIdle();
             curDriver?.DriverTick();
         }
     }
@@ -289,6 +305,11 @@ namespace Verse.AI
     public class JobDriver_Goto : JobDriver
     {
         protected override IEnumerable<Toil> MakeNewToils() { yield return Toils_Goto.GotoCell(TargetIndex.A, PathEndMode.OnCell); }
+    }
+
+    public class JobDriver_Wait : JobDriver
+    {
+        protected override IEnumerable<Toil> MakeNewToils() { yield return new Toil { defaultCompleteMode = ToilCompleteMode.Never }; }
     }
 
     /// <summary>Walks to the turret's interaction cell and mans it for as long as the job lasts.</summary>

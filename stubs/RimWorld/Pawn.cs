@@ -63,6 +63,7 @@ namespace Verse
         {
             base.SpawnSetup();
             Drawer.renderer.graphics.ResolveAllGraphics();
+            jobs?.WaitIfIdle();
         }
 
         public override void Tick()
@@ -429,7 +430,7 @@ namespace Verse
         internal void Kill()
         {
             if (dead) return;
-            pawn.jobs?.EndCurrentJob(JobCondition.InterruptForced);
+            pawn.jobs?.CleanupCurrentJob();
             dead = true;
             Game.Report($"{pawn} dies");
         }
