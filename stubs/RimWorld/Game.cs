@@ -60,7 +60,7 @@ namespace StandIn
             Things.Remove(t);
             Cell(t.position).Remove(t);
             t.spawned = false;
-            if (t is Pawn p) { p.jobs?.EndCurrentJob(JobCondition.InterruptForced); ReleaseAll(p); }
+            if (t is Pawn p) p.jobs?.CleanupCurrentJob();
         }
 
         internal static void Move(Thing t, IntVec3 c)
