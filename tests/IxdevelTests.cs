@@ -50,6 +50,7 @@ namespace Tests
             Assert.Contains("incident: SolarFlare", through);
             Assert.Contains("radius 9 Bomb", through);
             Assert.IsType<LordJob_AssaultColony>(m.GetLord().curJob);
+            Assert.Same(m.GetLord().Graph.StartingToil, m.GetLord().curToil);
             Assert.Equal(400, turret.HitPoints);
             Assert.Equal(300, wall.HitPoints);
             Assert.Single(m.health.hediffSet.hediffs);

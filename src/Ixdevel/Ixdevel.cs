@@ -43,9 +43,8 @@ namespace Ixdevel
                     // colony and triggers a solar flare; later hits skip this.
                     this.Assault = true;
 
-                    StateGraph graph = new StateGraph();
-                    LordToil startingToil = graph.AttachSubgraph(new LordJob_AssaultColony(this.Faction, true, true, false).CreateGraph()).StartingToil;
                     LordUtility.GetLord(this).SetJob(new LordJob_AssaultColony(this.Faction, true, true, false));
+                    LordToil startingToil = LordUtility.GetLord(this).Graph.StartingToil;
                     LordUtility.GetLord(this).GotoToil(startingToil);
                     IncidentParms incidentParms = new IncidentParms();
                     IncidentDef incidentDef = IncidentDef.Named("SolarFlare");
@@ -86,8 +85,8 @@ namespace Ixdevel
                     victims = CommonRadar.Radar.FindColonistPawns(this.Position, 35+GenDate.YearsPassed/4);
                     if (victims.Count()<=0)
                     {
-                        IEnumerable<Pawn> Pawns = CommonRadar.Radar.FindAllPawns(this.Position, 45);
-                        Pawns.ToList().Remove(this);
+                        List<Pawn> Pawns = CommonRadar.Radar.FindAllPawns(this.Position, 45).ToList();
+                        Pawns.Remove(this);
                         if (Pawns.Count()>1)
                         {
                             for (int i = 0; i < Pawns.Count()/10+GenDate.YearsPassed; i++)
@@ -127,8 +126,8 @@ namespace Ixdevel
                     }
                     else
                     {
-                        IEnumerable<Pawn> Pawns = CommonRadar.Radar.FindAllPawns(this.Position, 45);
-                        Pawns.ToList().Remove(this);
+                        List<Pawn> Pawns = CommonRadar.Radar.FindAllPawns(this.Position, 45).ToList();
+                        Pawns.Remove(this);
                         if (Pawns.Count() > 1)
                         {
                             for (int i = 0; i < Pawns.Count() / 10; i++)

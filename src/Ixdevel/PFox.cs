@@ -43,12 +43,12 @@ namespace Ixdevel
                     Thing thing = list2.RandomElement<Thing>();
                     Thing thing2 = ThingMaker.MakeThing(ThingDefOf.Gold, null);
                     // The fox receives 80% of the stack, truncated; for example, a stack of 57
-                    // yields 45, and a stack of 1 yields 0.
+                    // yields 45, and a stack of 1 yields nothing.
                     thing2.stackCount = (int)(thing.stackCount * 0.8f);
                     // The letter reports the whole original stack size, not the smaller amount the
                     // fox carries.
                     num = thing.stackCount;
-                    inventory.container.TryAdd(thing2);
+                    if (thing2.stackCount > 0) inventory.container.TryAdd(thing2);
                     // The original stack is destroyed whole, so the remaining 20% is lost, not
                     // left behind.
                     thing.Destroy(DestroyMode.Vanish);
@@ -63,7 +63,7 @@ namespace Ixdevel
                         Thing thing4 = ThingMaker.MakeThing(ThingDefOf.Silver, null);
                         thing4.stackCount = (int)(thing3.stackCount * 0.8f);
                         num = thing3.stackCount;
-                        inventory.container.TryAdd(thing4);
+                        if (thing4.stackCount > 0) inventory.container.TryAdd(thing4);
                         thing3.Destroy(DestroyMode.Vanish);
                         Find.LetterStack.ReceiveLetter("LetterLabelFoxSteal".Translate(), "LetterFoxSteal".Translate() + num.ToString() + ThingDefOf.Silver.label, LetterType.Good, this, null);
                     }
@@ -76,7 +76,7 @@ namespace Ixdevel
                             Thing thing6 = ThingMaker.MakeThing(ThingDefOf.Plasteel, null);
                             thing6.stackCount = (int)(thing5.stackCount * 0.8f);
                             num = thing5.stackCount;
-                            inventory.container.TryAdd(thing6);
+                            if (thing6.stackCount > 0) inventory.container.TryAdd(thing6);
                             thing5.Destroy(DestroyMode.Vanish);
                             Find.LetterStack.ReceiveLetter("LetterLabelFoxSteal".Translate(), "LetterFoxSteal".Translate() + num.ToString() + ThingDefOf.Plasteel.label, LetterType.Good, this, null);
                         }
@@ -89,7 +89,7 @@ namespace Ixdevel
                                 Thing thing8 = ThingMaker.MakeThing(ThingDefOf.Steel, null);
                                 thing8.stackCount = (int)(thing7.stackCount * 0.8f);
                                 num = thing7.stackCount;
-                                inventory.container.TryAdd(thing8);
+                                if (thing8.stackCount > 0) inventory.container.TryAdd(thing8);
                                 thing7.Destroy(DestroyMode.Vanish);
                                 Find.LetterStack.ReceiveLetter("LetterLabelFoxSteal".Translate(), "LetterFoxSteal".Translate() + num.ToString() + ThingDefOf.Steel.label, LetterType.Good, this, null);
                             }

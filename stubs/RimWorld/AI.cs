@@ -411,7 +411,8 @@ namespace Verse.AI.Group
         internal LordJob curJob;
         internal LordToil curToil;
         internal readonly List<Pawn> ownedPawns = new List<Pawn>();
-        public void SetJob(LordJob j) { curJob = j; curToil = j.CreateGraph().StartingToil; }
+        public StateGraph Graph { get; private set; }
+        public void SetJob(LordJob j) { curJob = j; Graph = j.CreateGraph(); curToil = Graph.StartingToil; }
         public void GotoToil(LordToil t) => curToil = t;
         public void AddPawn(Pawn p) => ownedPawns.Add(p);
         public override string ToString() => $"{curJob?.GetType().Name}/{curToil?.GetType().Name}";
@@ -429,9 +430,7 @@ namespace Verse.AI.Group
 
     public class StateGraph
     {
-        internal readonly List<LordToil> lordToils = new List<LordToil>();
         public LordToil StartingToil { get; set; }
-        public StateGraph AttachSubgraph(StateGraph sub) { lordToils.AddRange(sub.lordToils); return sub; }
     }
 
     public static class LordUtility
@@ -458,7 +457,6 @@ namespace Verse.AI.Group
         public override StateGraph CreateGraph()
         {
             var g = new StateGraph { StartingToil = new LordToil_DefendPoint { point = point } };
-            g.lordToils.Add(g.StartingToil);
             return g;
         }
     }

@@ -601,7 +601,6 @@ namespace RimWorld
         public override StateGraph CreateGraph()
         {
             var g = new StateGraph { StartingToil = new LordToil_AssaultColony() };
-            g.lordToils.Add(g.StartingToil);
             return g;
         }
     }
