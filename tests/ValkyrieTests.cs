@@ -75,8 +75,10 @@ namespace Tests
         [Fact]
         public void A_downed_wearer_being_kidnapped_is_killed()
         {
-            var v = Valkyrie("pawn Colonist 10 11 colony male 30", "hediff 1 MissingBodyPart LeftLeg", "hediff 1 MissingBodyPart RightLeg", "pawn Colonist 14 10 Pirate");
+            var v = Valkyrie("pawn Colonist 10 11 colony male 30", "hediff 1 MissingBodyPart LeftLeg", "hediff 1 MissingBodyPart RightLeg", "pawn Colonist 14 10 Pirate",
+                "pawn Colonist 9 10 colony male 30", "hediff 6 MissingBodyPart LeftLeg", "hediff 6 MissingBodyPart RightLeg");
             Assert.Contains("lightning at (10, 10)", World.Run("tick 10"));
+            Assert.Empty(Game.Errors);
             Assert.True(v.Dead);
             Assert.Empty(v.apparel.WornApparel);
         }
@@ -143,13 +145,15 @@ namespace Tests
         public void The_battery_is_worn_but_never_drawn_also_by_its_next_wearer()
         {
             World.Fresh();
-            World.Run("pawn Colonist 10 10 colony", "pawn Colonist 12 10 colony", "spawn BatteryUnit 11 10", "spawn Apparel_Shirt 11 11", "wear 1 3", "tick 1");
+            World.Run("pawn Colonist 10 10 colony", "pawn Colonist 12 10 colony female 25", "spawn BatteryUnit 11 10", "spawn Apparel_Shirt 11 11", "spawn ValkyrieHelmet 11 12", "wear 1 3", "tick 1");
             var first = (Pawn)World.Thing(1);
             Assert.Single(first.apparel.WornApparel);
             Assert.Empty(first.Drawer.renderer.graphics.apparelGraphics);
             World.Run("wear 1 4", "tick 1", "wear 2 3", "tick 1");
             Assert.Empty(((Pawn)World.Thing(2)).Drawer.renderer.graphics.apparelGraphics);
             Assert.Single(first.Drawer.renderer.graphics.apparelGraphics);
+            World.Run("wear 2 5", "tick 1");
+            Assert.Single(((Pawn)World.Thing(2)).Drawer.renderer.graphics.apparelGraphics);
         }
 
         [Fact]

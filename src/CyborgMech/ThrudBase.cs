@@ -128,7 +128,7 @@ namespace CyborgMech
                         mannableComp.ManningPawn.Position = TelePos;
 
                     }
-                    mannableComp.ManningPawn.jobs.EndCurrentJob(JobCondition.Ongoing);
+                    mannableComp.ManningPawn.jobs.EndCurrentJob(JobCondition.InterruptForced);
 
                 }
 

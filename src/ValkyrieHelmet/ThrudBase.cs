@@ -85,7 +85,7 @@ namespace ValkyrieHelmet
 
                 // Ending the job makes the pushed pawn stop crewing instead of walking straight
                 // back to the seat.
-                mannableComp.ManningPawn.jobs.EndCurrentJob(JobCondition.Ongoing);
+                mannableComp.ManningPawn.jobs.EndCurrentJob(JobCondition.InterruptForced);
             }
 
             // Nothing here sets this back to false, so once a qualifying pawn has crewed the

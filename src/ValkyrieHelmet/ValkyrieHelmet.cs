@@ -80,13 +80,13 @@ namespace ValkyrieHelmet {
             if (OriGunDef != null) {
                 OriginEquipment = (ThingWithComps)ThingMaker.MakeThing(OriGunDef, OriGunStuff);
                 OriginEquipment.HitPoints = OriGunHit;
-                OriginEquipment.TryGetComp<CompQuality>().SetQuality(OriGunQC, ArtGenerationContext.Colony);
+                OriginEquipment.TryGetComp<CompQuality>()?.SetQuality(OriGunQC, ArtGenerationContext.Colony);
             } else { OriginEquipment = null; };
             if (wearer.equipment.Primary != null) {
                 OriGunDef = wearer.equipment.Primary.def;
                 OriGunStuff = wearer.equipment.Primary.Stuff;
                 OriGunHit = wearer.equipment.Primary.HitPoints;
-                OriGunQC = wearer.equipment.Primary.TryGetComp<CompQuality>().Quality;
+                wearer.equipment.Primary.TryGetQuality(out OriGunQC);
                 // The held weapon is destroyed rather than dropped; only its def, stuff, hit
                 // points and quality carry over to the next swap.
                 wearer.equipment.DestroyAllEquipment();
@@ -124,10 +124,9 @@ namespace ValkyrieHelmet {
                         if (num < 0.5f) {
                             num = 0.5f;
                         }
-                        // The cast binds before the multiply, so the Gaussian value is truncated
-                        // first: 1.5 becomes 1, giving 2500 ticks; any draw below 2 gives the same
-                        // 2500.
-                        wearer.mindState.canLovinTick = Find.TickManager.TicksGame + (int)num * 2500 * 1;
+                        // The Gaussian draw scales 2500 ticks: 1.5 gives 3750, and the floor of 0.5
+                        // gives 1250.
+                        wearer.mindState.canLovinTick = Find.TickManager.TicksGame + (int)(num * 2500 * 1);
                     };
                 };
             } else {
@@ -139,7 +138,7 @@ namespace ValkyrieHelmet {
                             // A downed wearer being kidnapped by someone within 1.5 cells is
                             // killed and stripped on the spot.
                             if (pawn != wearer && pawn.Position.InHorDistOf(wearer.Position, 1.5f)) {
-                                if (pawn.CurJob.def == JobDefOf.Kidnap) {
+                                if (pawn.CurJob != null && pawn.CurJob.def == JobDefOf.Kidnap) {
                                     SwitchOffHeadLight();
                                     WeatherEvent_LightningStrike weatherEvent = new WeatherEvent_LightningStrike(wearer.Position);
                                     Find.WeatherManager.eventHandler.AddEvent(weatherEvent);
@@ -231,7 +230,7 @@ namespace ValkyrieHelmet {
                 wearer.Position = intVec2;
             }
             // Ending the job drops the path the wearer was following before the teleport.
-            wearer.jobs.EndCurrentJob(JobCondition.Ongoing);
+            wearer.jobs.EndCurrentJob(JobCondition.InterruptForced);
             blinkable = false;
             cooldown = 0;
         }

@@ -23,9 +23,9 @@ namespace ValkyrieHelmet
         public override void Tick()
         {
             base.Tick();
-            // Runs once per wearer; the flag is cleared when the item is taken off, so the next
-            // wearer is handled again.
-            if (init==false && wearer !=null)
+            // Runs every tick while worn, as the wearer's apparel graphics may be rebuilt at any
+            // time; the flag is cleared when the item is taken off.
+            if (wearer !=null)
             {
                 ApparelGraphicRecord apparelGraphicRecord;
                 ApparelGraphicRecordGetter.TryGetGraphicApparel(this, wearer.story.BodyType, out apparelGraphicRecord);
