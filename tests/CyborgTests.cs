@@ -112,6 +112,10 @@ namespace Tests
 
             c.needs.rest.CurLevel = 0.5f;
             c.needs.food.CurLevel = 0.1f;
+            World.Thing(4).SetForbidden(true);
+            World.Run("tick 30");
+            Assert.Empty(Game.Errors);
+            World.Thing(4).SetForbidden(false);
             World.Run("tick 30");
             Assert.Equal(JobDefOf.Ingest, c.CurJob.def);
 
@@ -143,7 +147,7 @@ namespace Tests
         [Fact]
         public void Downed_off_a_station_the_cyborg_counts_down_and_explodes_into_forbidden_plasteel()
         {
-            var c = Make("pawn Colonist 12 12 colony");
+            var c = Make("pawn Colonist 12 12 colony", "spawn Plasteel 10 10 30");
             int id = c.thingIDNumber;
             Assert.Contains("explosion at (10, 10)", World.Run($"hediff {id} MissingBodyPart LeftLeg", $"hediff {id} MissingBodyPart RightLeg", "tick 1"));
             Assert.Null(Leg());
@@ -155,7 +159,7 @@ namespace Tests
             Assert.Contains("explosion at (10, 10) radius 2.4 Bomb", end);
             Assert.True(c.Destroyed);
             var loot = Game.Things.Single(t => t.def == ThingDefOf.Plasteel);
-            Assert.InRange(loot.stackCount, 5, 40);
+            Assert.InRange(loot.stackCount, 30 + 5, 30 + 40);
             Assert.True(loot.forbidden);
         }
 
@@ -204,8 +208,14 @@ namespace Tests
             Assert.Equal("Gun_Pistol", loaded.OriGunDef.defName);
             Assert.InRange(loaded.ShieldCooldown, c.ShieldCooldown, c.ShieldCooldown + 10);
             Assert.Single(Game.Things, t => t.def.defName == "ThrudLeg");
-            World.Run($"click {id} 1", "tick 500");
-            Assert.Equal("Gun_Pistol", loaded.equipment.Primary.def.defName);
+
+            loaded.ShieldCooldown = 18000;
+            World.Run($"click {id} 1", $"click {id} 2", "tick 100", "save " + file, "load " + file, "tick 410");
+            var last = Game.Things.OfType<Cyborg>().Single();
+            Assert.Equal("Gun_Pistol", last.equipment.Primary.def.defName);
+            Assert.True(last.ShieldActivated);
+            World.Run("tick 1300");
+            Assert.DoesNotContain("ShieldTrait", last.story.traits.allTraits.Select(t => t.def.defName));
         }
     }
 }

@@ -108,6 +108,13 @@ namespace Tests
             World.Run($"goto {cyborg.thingIDNumber} 20 10", "tick 3");
             Assert.Equal(new IntVec3(13, 0, 10), cyborg.Position);
             Assert.Equal(cyborg.Position, leg.Position);
+            World.Run($"goto {cyborg.thingIDNumber} 13 20", "tick 3");
+            Assert.Equal(new IntVec3(13, 0, 13), leg.Position);
+            Assert.False(leg.Destroyed);
+
+            leg.Destroy();
+            Assert.DoesNotContain("explosion", World.Run("tick 3"));
+            Assert.True(cyborg.Downed);
         }
     }
 }

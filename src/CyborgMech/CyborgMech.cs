@@ -156,6 +156,9 @@ namespace CyborgMech
             Scribe_Defs.LookDef(ref this.OriGunStuff, "OriGunStuff");
             Scribe_Values.LookValue<int>(ref this.OriGunHit, "OriGunHit");
             Scribe_Values.LookValue<QualityCategory>(ref this.OriGunQC, "OriGunQC");
+            Scribe_Values.LookValue<int>(ref this.ArmCoutdown, "ArmCoutdown", 500);
+            Scribe_Values.LookValue<bool>(ref this.ShieldActivated, "ShieldActivated");
+            Scribe_Values.LookValue<int>(ref this.ActivationTime, "ActivationTime", 2000);
             // Syncs the drafted tracker after loading so restoring the drafted state does not look
             // like a change.
             this.draftedActiveOld = this.Drafted;
@@ -240,17 +243,17 @@ namespace CyborgMech
                 if (this.enhancedAI)
                 {
                     Thing thing_Loot = ThingMaker.MakeThing(ThingDef.Named(this.thingDefName_KilledLeaving));
-                    GenPlace.TryPlaceThing(thing_Loot, base.Position, ThingPlaceMode.Near, out thing_Loot);
-                    // The stack count is set after TryPlaceThing has run.
+                    // The stack count is set before placing, as the placed loot may join a stack.
                     thing_Loot.stackCount = Rand.RangeInclusive(10, 50);
-                    ForbidUtility.SetForbidden(thing_Loot, true);
+                    if (GenPlace.TryPlaceThing(thing_Loot, base.Position, ThingPlaceMode.Near, out thing_Loot))
+                        ForbidUtility.SetForbidden(thing_Loot, true);
                 }
                 else
                 {
                     Thing thing_Loot = ThingMaker.MakeThing(ThingDef.Named(this.thingDefName_KilledLeaving));
-                    GenPlace.TryPlaceThing(thing_Loot, base.Position, ThingPlaceMode.Near, out thing_Loot);
                     thing_Loot.stackCount = Rand.RangeInclusive(5, 40);
-                    ForbidUtility.SetForbidden(thing_Loot, true);
+                    if (GenPlace.TryPlaceThing(thing_Loot, base.Position, ThingPlaceMode.Near, out thing_Loot))
+                        ForbidUtility.SetForbidden(thing_Loot, true);
                 }
             }
         }
@@ -402,8 +405,7 @@ namespace CyborgMech
                 this.OriGunDef = this.equipment.Primary.def;
                 this.OriGunStuff = this.equipment.Primary.Stuff;
                 this.OriGunHit = this.equipment.Primary.HitPoints;
-                // Throws if the primary weapon has no CompQuality.
-                this.OriGunQC = this.equipment.Primary.TryGetComp<CompQuality>().Quality;
+                this.equipment.Primary.TryGetQuality(out this.OriGunQC);
                 this.equipment.DestroyAllEquipment();
             }
             else
@@ -744,13 +746,13 @@ namespace CyborgMech
             {
                 return;
             }
-            // Downed, dead, destroyed, in a container, or at a default position or rotation all
-            // count as out of action. Siege mode is cleared and the leg explodes unless the pawn
+            // Downed, dead, destroyed, in a container, or at the default position all count as out
+            // of action. Siege mode is cleared and a leg still standing explodes unless the pawn
             // is sedated.
-            if (this.Downed || this.Dead || this.Destroyed || this.Position == new IntVec3() || this.Rotation == new Rot4() || this.InContainer)
+            if (this.Downed || this.Dead || this.Destroyed || this.Position == new IntVec3() || this.InContainer)
             {
                 this.IsSiegeMode = false;
-                if (!LegDestroyed || !ThrudLeg.DestroyedOrNull())
+                if (!LegDestroyed && !ThrudLeg.DestroyedOrNull())
                 {
                     if (!this.health.hediffSet.HasHediff(HediffDefOf.Anesthetic))
                     {
@@ -856,7 +858,7 @@ namespace CyborgMech
 
                             OriginEquipment = (ThingWithComps)ThingMaker.MakeThing(this.OriGunDef, this.OriGunStuff);
                             this.OriginEquipment.HitPoints = this.OriGunHit;
-                            this.OriginEquipment.TryGetComp<CompQuality>().SetQuality(this.OriGunQC, ArtGenerationContext.Colony);
+                            this.OriginEquipment.TryGetComp<CompQuality>()?.SetQuality(this.OriGunQC, ArtGenerationContext.Colony);
                             equipment.AddEquipment(OriginEquipment);
                         }
                     }
@@ -896,7 +898,7 @@ namespace CyborgMech
                 }
                 // While the shield is up, a downed leg or one under 70% health is swapped for a
                 // fresh one.
-                if (ThrudLeg.Downed || ThrudLeg.HealthScale < 0.7) // if the leg is downed or badly damaged, replace it
+                if (ThrudLeg.Downed || ThrudLeg.health.summaryHealth.SummaryHealthPercent < 0.7) // if the leg is downed or badly damaged, replace it
                 {
                     ThrudLeg.Destroy();
                     Pawn newBody = PawnGenerator.GeneratePawn(PawnKindDef.Named("ThrudLeg"), this.Faction);
@@ -960,12 +962,14 @@ namespace CyborgMech
                         healDamagedPartsCounterStartValue = 3600;
                     }
 
-                    // A hungry, rested, undrafted pawn on a station starts a food job. Throws if
-                    // the job giver finds nothing.
+                    // A hungry, rested, undrafted pawn on a station starts a food job when the job
+                    // giver finds one.
                     if (this.needs.food.CurLevel <= 0.15f && this.needs.rest.CurLevel >= 0.4f && !this.Drafted)
                     {
                         JobGiver_GetFood foodJob = new JobGiver_GetFood();
-                        this.jobs.StartJob(foodJob.TryIssueJobPackage(this).Job, JobCondition.None, null, false, true, null);
+                        Job job = foodJob.TryIssueJobPackage(this).Job;
+                        if (job != null)
+                            this.jobs.StartJob(job, JobCondition.None, null, false, true, null);
                     }
                 }
             }

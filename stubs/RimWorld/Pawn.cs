@@ -43,8 +43,6 @@ namespace Verse
         public bool InContainer => holder != null || carrier != null;
         public Job CurJob => jobs?.curJob;
         public Pawn_DrawTracker Drawer => drawer ?? (drawer = new Pawn_DrawTracker(this));
-        /// <summary>The race's health scale times the share of health left.</summary>
-        public float HealthScale => RaceProps.baseHealthScale * (health?.summaryHealth.SummaryHealthPercent ?? 1f);
         internal override string Label => Name?.ToStringShort ?? base.Label;
         public override float MarketValue => def.marketValue;
 

@@ -51,12 +51,12 @@ namespace Verse
         public override string ToString() => $"({x}, {z})";
     }
 
-    /// <summary>A facing. The default value is no facing yet; the four real ones differ from it.</summary>
+    /// <summary>A facing. As in the game, the default value is North.</summary>
     public struct Rot4
     {
-        private byte rot; // 0 unset, else 1 + (0 north, 1 east, 2 south, 3 west)
-        internal Rot4(int r) { rot = (byte)(r + 1); }
-        internal int AsInt => rot == 0 ? 0 : rot - 1;
+        private byte rot; // 0 north, 1 east, 2 south, 3 west
+        internal Rot4(int r) { rot = (byte)r; }
+        internal int AsInt => rot;
         public static Rot4 North => new Rot4(0);
         public static Rot4 East => new Rot4(1);
         public static Rot4 South => new Rot4(2);
@@ -68,7 +68,7 @@ namespace Verse
         public static bool operator !=(Rot4 a, Rot4 b) => a.rot != b.rot;
         public override bool Equals(object o) => o is Rot4 r && r == this;
         public override int GetHashCode() => rot;
-        public override string ToString() => rot == 0 ? "unset" : new[] { "north", "east", "south", "west" }[AsInt];
+        public override string ToString() => new[] { "north", "east", "south", "west" }[AsInt];
     }
 
     public struct TargetInfo
@@ -229,16 +229,22 @@ namespace Verse
 
     public static class GenPlace
     {
-        /// <summary>Places the thing on the nearest standable cell to the center (Near) or on it (Direct).</summary>
+        /// <summary>
+        /// Places the thing on the nearest standable cell to the center (Near) or on it (Direct); on a cell
+        /// holding a stack of its kind with room, that stack takes it in and is the resulting thing.
+        /// </summary>
         public static bool TryPlaceThing(Thing t, IntVec3 center, ThingPlaceMode mode, out Thing lastResultingThing)
         {
-            bool Free(IntVec3 o) => !o.Impassable() && !Game.ThingsAt(o).Any(x => x.def.category == ThingCategory.Item);
+            Thing Stack(IntVec3 o) => Game.ThingsAt(o).FirstOrDefault(x => x.def == t.def && x.stackCount + t.stackCount <= x.def.stackLimit);
+            bool Free(IntVec3 o) => !o.Impassable() && (Stack(o) != null || !Game.ThingsAt(o).Any(x => x.def.category == ThingCategory.Item));
             IntVec3 c = center;
             for (int r = 0; mode == ThingPlaceMode.Near && r < 10 && !Free(c); r++)
                 c = Enumerable.Range(0, 40).Select(i => center + new IntVec3(Rand.RangeInclusive(-r - 1, r + 1), 0, Rand.RangeInclusive(-r - 1, r + 1))).FirstOrDefault(Free, c);
-            lastResultingThing = t;
+            lastResultingThing = null;
             if (!c.InBounds) return false;
-            GenSpawn.Spawn(t, c);
+            lastResultingThing = Stack(c);
+            if (lastResultingThing != null) { lastResultingThing.stackCount += t.stackCount; return true; }
+            lastResultingThing = GenSpawn.Spawn(t, c);
             return true;
         }
     }
