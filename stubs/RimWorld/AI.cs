@@ -454,11 +454,7 @@ namespace Verse.AI.Group
     {
         private readonly IntVec3 point;
         public LordJob_DefendPoint(IntVec3 point) { this.point = point; }
-        public override StateGraph CreateGraph()
-        {
-            var g = new StateGraph { StartingToil = new LordToil_DefendPoint { point = point } };
-            return g;
-        }
+        public override StateGraph CreateGraph() => new StateGraph { StartingToil = new LordToil_DefendPoint { point = point } };
     }
 
     /// <summary>Keeps the lord's idle pawns within 10 cells of the point.</summary>

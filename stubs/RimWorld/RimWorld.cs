@@ -598,11 +598,7 @@ namespace RimWorld
     public class LordJob_AssaultColony : LordJob
     {
         public LordJob_AssaultColony(Faction f, bool canKidnap = true, bool canTimeoutOrFlee = true, bool sappers = false) { }
-        public override StateGraph CreateGraph()
-        {
-            var g = new StateGraph { StartingToil = new LordToil_AssaultColony() };
-            return g;
-        }
+        public override StateGraph CreateGraph() => new StateGraph { StartingToil = new LordToil_AssaultColony() };
     }
 
     /// <summary>Sends the lord's idle pawns toward the nearest colonist.</summary>
