@@ -18,15 +18,15 @@ namespace Ixdevel
         public override bool TryExecute(IncidentParms parms)
         {
             // The stay lasts 90000 to 180000 ticks.
-            int num = Rand.RangeInclusive(90000, 180000);
-            IntVec3 intVec;
-            if (!RCellFinder.TryFindRandomCellOutsideColonyNearTheCenterOfTheMap(CellFinder.RandomNotEdgeCell(40), 40f, out intVec))
+            int stayTicks = Rand.RangeInclusive(90000, 180000);
+            IntVec3 spawnCell;
+            if (!RCellFinder.TryFindRandomCellOutsideColonyNearTheCenterOfTheMap(CellFinder.RandomNotEdgeCell(40), 40f, out spawnCell))
             {
                 IntVec3 playerStartSpot;
                 // This fallback ignores whether an entry cell was found and uses playerStartSpot
                 // anyway.
                 RCellFinder.TryFindRandomPawnEntryCell(out playerStartSpot);
-                intVec = CellFinder.RandomClosewalkCellNear(playerStartSpot, 10);
+                spawnCell = CellFinder.RandomClosewalkCellNear(playerStartSpot, 10);
             }
             PawnKindDef pawnKindDef = PawnKindDef.Named("Ixdevel");
             Faction faction = FactionUtility.DefaultFactionFrom(pawnKindDef.defaultFactionType);
@@ -35,10 +35,10 @@ namespace Ixdevel
             {
                 // Each strike lands two cells out in one of the eight directions, so nine strikes
                 // circle the spawn point and some cells repeat.
-                WeatherEvent_LightningStrike weatherEvent_LightningStrike = new WeatherEvent_LightningStrike((GenAdj.RandomAdjacentCell8Way(intVec) - intVec) * 2 + intVec);
+                WeatherEvent_LightningStrike weatherEvent_LightningStrike = new WeatherEvent_LightningStrike((GenAdj.RandomAdjacentCell8Way(spawnCell) - spawnCell) * 2 + spawnCell);
                 Find.WeatherManager.eventHandler.AddEvent(weatherEvent_LightningStrike);
             }
-            GenSpawn.Spawn(newPawn, intVec);
+            GenSpawn.Spawn(newPawn, spawnCell);
             Lord lord = null;
             // When other members of the faction are on the map, the newcomer joins the lord of the
             // nearest one that has a lord.
@@ -55,7 +55,7 @@ namespace Ixdevel
                 lord = LordMaker.MakeNewLord(faction, lordJob_DefendPoint, null);
             }
             lord.AddPawn(newPawn);
-            newPawn.mindState.exitMapAfterTick = Find.TickManager.TicksGame + num;
+            newPawn.mindState.exitMapAfterTick = Find.TickManager.TicksGame + stayTicks;
             Find.LetterStack.ReceiveLetter("LetterLabelIxdevelPasses".Translate(pawnKindDef.label).CapitalizeFirst(), "LetterIxdevelPasses".Translate(pawnKindDef.label), LetterType.Good, newPawn, null);
             return true;
         }

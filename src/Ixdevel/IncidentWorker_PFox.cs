@@ -24,28 +24,27 @@ namespace Ixdevel
             }
             else
             {
-                PawnKindDef named = PawnKindDef.Named("PFox");
+                PawnKindDef pawnKindDef = PawnKindDef.Named("PFox");
                 // Storyteller points and the random count are computed but have no effect on the
                 // spawn; exactly one fox appears.
                 float points = IncidentMakerUtility.DefaultParmsNow(Find.Storyteller.def, IncidentCategory.ThreatBig).points;
-                int num = Rand.RangeInclusive(2, 4);
+                int count = Rand.RangeInclusive(2, 4);
                 // The fox stays for 12000 to 18000 ticks before leaving the map.
-                int num2 = Rand.RangeInclusive(12000, 18000);
-                IntVec3 invalid = IntVec3.Invalid;
-                if (!RCellFinder.TryFindRandomCellOutsideColonyNearTheCenterOfTheMap(playerStartSpot, 10f, out invalid))
+                int stayTicks = Rand.RangeInclusive(12000, 18000);
+                IntVec3 centerCell = IntVec3.Invalid;
+                if (!RCellFinder.TryFindRandomCellOutsideColonyNearTheCenterOfTheMap(playerStartSpot, 10f, out centerCell))
                 {
-                    invalid = IntVec3.Invalid;
+                    centerCell = IntVec3.Invalid;
                 }
-                Pawn pawn = null;
                 IntVec3 loc = CellFinder.RandomClosewalkCellNear(playerStartSpot, 10);
-                pawn = PawnGenerator.GeneratePawn(named, null);
+                Pawn pawn = PawnGenerator.GeneratePawn(pawnKindDef, null);
                 GenSpawn.Spawn(pawn, loc, Rot4.Random);
-                pawn.mindState.exitMapAfterTick = Find.TickManager.TicksGame + num2;
+                pawn.mindState.exitMapAfterTick = Find.TickManager.TicksGame + stayTicks;
                 // A destination is only set when a cell near the map centre outside the colony was
                 // found; otherwise the fox has no forced goto.
-                if (invalid.IsValid)
+                if (centerCell.IsValid)
                 {
-                    pawn.mindState.forcedGotoPosition = CellFinder.RandomClosewalkCellNear(invalid, 10);
+                    pawn.mindState.forcedGotoPosition = CellFinder.RandomClosewalkCellNear(centerCell, 10);
                 }
                 Find.LetterStack.ReceiveLetter("LetterLabelFoxPasses".Translate(), "LetterFoxPasses".Translate(), LetterType.Good, pawn, null);
                 result = true;

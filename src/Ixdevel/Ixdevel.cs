@@ -71,7 +71,7 @@ namespace Ixdevel
                         {
                             if ((building.Position - this.Position).LengthHorizontal < 8+GenDate.YearsPassed/4)
                             {
-                                building.TakeDamage(new DamageInfo(DamageDefOf.Flame, (int)(building.MaxHitPoints/2), null, null, null));
+                                building.TakeDamage(new DamageInfo(DamageDefOf.Flame, building.MaxHitPoints/2, null, null, null));
                             }
                         }
                         for (int i = 0; i < 4; i++)
@@ -165,7 +165,7 @@ namespace Ixdevel
                 compTendable.CompTended(enhancedAI ? 1f : Rand.Value);
             }
             // Without enhanced AI, the heal is 0 or 1 point, so some calls heal nothing.
-            randomElement.DirectHeal((float)Rand.RangeInclusive(0, enhancedAI ? 2 : 1));
+            randomElement.DirectHeal(Rand.RangeInclusive(0, enhancedAI ? 2 : 1));
         }
 
     }
