@@ -110,7 +110,7 @@ namespace CyborgMech
         /// Any value from 0 to ArmConstant - 1 means a switch is still arming; Tick equips the new
         /// weapon one tick before the countdown finishes.
         /// </summary>
-        public int ArmCoutdown = 500;
+        public int ArmCoutdown = ArmConstant;
         /// <summary>
         /// Ticks since the shield went up; at ShieldConstant or above the shield counts as
         /// finished.
@@ -156,7 +156,7 @@ namespace CyborgMech
             Scribe_Defs.LookDef(ref this.OriGunStuff, "OriGunStuff");
             Scribe_Values.LookValue<int>(ref this.OriGunHit, "OriGunHit");
             Scribe_Values.LookValue<QualityCategory>(ref this.OriGunQC, "OriGunQC");
-            Scribe_Values.LookValue<int>(ref this.ArmCoutdown, "ArmCoutdown", 500);
+            Scribe_Values.LookValue<int>(ref this.ArmCoutdown, "ArmCoutdown", ArmConstant);
             Scribe_Values.LookValue<bool>(ref this.ShieldActivated, "ShieldActivated");
             Scribe_Values.LookValue<int>(ref this.ActivationTime, "ActivationTime", 2000);
             // Syncs the drafted tracker after loading so restoring the drafted state does not look
@@ -334,10 +334,10 @@ namespace CyborgMech
 
         static void GiveShieldTrait(Pawn pawn)
         {
-            TraitDef siegeTraitDef = TraitDef.Named("ShieldTrait");
-            if (siegeTraitDef != null && !pawn.story.traits.HasTrait(siegeTraitDef))
+            TraitDef shieldTraitDef = TraitDef.Named("ShieldTrait");
+            if (shieldTraitDef != null && !pawn.story.traits.HasTrait(shieldTraitDef))
             {
-                Trait trait = new Trait(siegeTraitDef);
+                Trait trait = new Trait(shieldTraitDef);
                 trait.degree = 1;
                 pawn.story.traits.GainTrait(trait);
             }
@@ -345,14 +345,14 @@ namespace CyborgMech
 
         static void RemoveShieldTrait(Pawn pawn)
         {
-            TraitDef siegeTraitDef = TraitDef.Named("ShieldTrait");
+            TraitDef shieldTraitDef = TraitDef.Named("ShieldTrait");
             List<Trait> currentTraits = new List<Trait>();
             // Like GiveSiegeTrait, clears all traits when the shield trait is absent.
-            if (pawn.story.traits.HasTrait(siegeTraitDef))
+            if (pawn.story.traits.HasTrait(shieldTraitDef))
             {
                 for (int i = 0; i < pawn.story.traits.allTraits.Count; i++)
                 {
-                    if (pawn.story.traits.allTraits[i].def != siegeTraitDef)
+                    if (pawn.story.traits.allTraits[i].def != shieldTraitDef)
                     {
                         currentTraits.Add(pawn.story.traits.allTraits[i]);
                     }
@@ -708,7 +708,7 @@ namespace CyborgMech
                         IntVec3 position = this.Position;
                         this.destroyMeWithoutExplosion = true;
                         this.Destroy();
-                        CyborgMech cyborg = Building_CyborgMechCreator.CreateCyborgMech(this.def.defName, position, gender, this);
+                        Building_CyborgMechCreator.CreateCyborgMech(this.def.defName, position, gender, this);
 
                         return;
                     }
@@ -1054,20 +1054,20 @@ namespace CyborgMech
                     bool hasBattery = false;
                     List<Apparel> aList = apparel.WornApparel;
 
-                    Apparel battery2 = new Apparel();
+                    Apparel battery = new Apparel();
                     for (int j = 0; j < aList.Count; j++)
                     {
                         if (aList[j].def.defName == "BatteryUnit")
                         {
                             hasBattery = true;
-                            battery2 = aList[j];
+                            battery = aList[j];
                         }
                     }
                     if (hasBattery)
                     {
                         apparel.DestroyAll();
                         QualityCategory qualityCat = QualityCategory.Awful;
-                        battery2.TryGetQuality(out qualityCat);
+                        battery.TryGetQuality(out qualityCat);
                         this.needs.rest.CurLevel += 0.09f * ((int)qualityCat + 2);
                     }
                 }
@@ -1093,7 +1093,6 @@ namespace CyborgMech
         {
             if ((myPawn != this) && this.Downed)
             {
-                Pawn myPawn1 = myPawn;
                 var rechargeStation = HelperCyborgMech.FindMedicalRechargeStationFor(this);
                 if (rechargeStation == null)
                     rechargeStation = HelperCyborgMech.FindRechargeStationFor(this);
@@ -1101,13 +1100,13 @@ namespace CyborgMech
                 {
                     yield return new FloatMenuOption("CarryToRechargeStation".Translate(), delegate
                     {
-                        myPawn1.drafter.Drafted = false;
+                        myPawn.drafter.Drafted = false;
                         Job job = new Job(DefDatabase<JobDef>.GetNamed("CyborgMech_Rescue", true), this, rechargeStation)
                         {
                             applyAnesthetic = true,
                             maxNumToCarry = 1
                         };
-                        myPawn1.drafter.TakeOrderedJob(job);
+                        myPawn.drafter.TakeOrderedJob(job);
                     }, MenuOptionPriority.Low, null, null);
                 }
                 else

@@ -24,10 +24,10 @@ namespace CyborgMech
         static void GetXMLData(CyborgMech pawn)
         {
             // This cast throws InvalidCastException if the race def is not a ThingDef_CyborgMech.
-            ThingDef_CyborgMech x = (ThingDef_CyborgMech)pawn.def;
-            passionLevel = x.passionLevel;
-            startingSkillLevel = x.startingSkillLevel;
-            enhancedAI = x.enhancedAI;
+            ThingDef_CyborgMech cyborgDef = (ThingDef_CyborgMech)pawn.def;
+            passionLevel = cyborgDef.passionLevel;
+            startingSkillLevel = cyborgDef.startingSkillLevel;
+            enhancedAI = cyborgDef.enhancedAI;
         }
 
         #endregion
@@ -135,9 +135,9 @@ namespace CyborgMech
             workTags = workTags | WorkTags.Hunting;
             // The key is built from a fixed set of disabled work tags, so every call returns the
             // same backstory, and a new pawn gets it as both childhood and adulthood.
-            String filters = CyborgBackstoryHelper.GetBackstoryUniqueKey( workTags );
+            String backstoryKey = CyborgBackstoryHelper.GetBackstoryUniqueKey( workTags );
 
-            return BackstoryDatabase.GetWithKey( filters );
+            return BackstoryDatabase.GetWithKey( backstoryKey );
         }
 
         static Name GetName(ThingDef pawnDef)
@@ -146,11 +146,11 @@ namespace CyborgMech
             IEnumerable<Pawn> allPawns = Radar.FindAllPawns();
             if(allPawns != null)
             {
-                // h counts pawns of this def that already exist; with 0 there is no suffix, with 2
-                // the nickname ends in " 3".
-                int h = allPawns.Where(p => p.def.defName == pawnDef.defName).Count();
-                if(h > 0)
-                   nsuffix = " " + (h+1);
+                // sameDefCount counts pawns of this def that already exist; with 0 there is no
+                // suffix, with 2 the nickname ends in " 3".
+                int sameDefCount = allPawns.Where(p => p.def.defName == pawnDef.defName).Count();
+                if(sameDefCount > 0)
+                   nsuffix = " " + (sameDefCount+1);
             }
             String firstname, nickname, lastname;
             firstname = "CyborgMech_Basename_first".Translate();
@@ -167,43 +167,36 @@ namespace CyborgMech
             int age = 18;
 
             // 18 years at 3,600,000 ticks per year is 64,800,000 ticks.
-            pawn.ageTracker.AgeBiologicalTicks = (long)((float)age * 3600000f);
+            pawn.ageTracker.AgeBiologicalTicks = (long)(age * 3600000f);
             // The birth tick is set back from now so the biological age matches.
             pawn.ageTracker.BirthAbsTicks = GenTicks.TicksAbs - pawn.ageTracker.AgeBiologicalTicks;
         }
 
         public static void MakeSkillsFromBackstory( CyborgMech pawn, Pawn OriginP = null )
         {
-            IEnumerator<SkillDef> enumerator = DefDatabase<SkillDef>.AllDefs.GetEnumerator();
-            try
+            foreach ( SkillDef current in DefDatabase<SkillDef>.AllDefs )
             {
-                while ( enumerator.MoveNext() )
+                int levelOfSkill = FinalLevelOfSkill( current, OriginP );
+                SkillRecord skill = pawn.skills.GetSkill( current );
+                // The level is set even on totally disabled skills; only enabled skills get
+                // their xp reset and a passion.
+                skill.level = levelOfSkill;
+                if ( skill.TotallyDisabled )
+                    continue;
+                skill.xpSinceLastLevel = 0f;
+                // Any passionLevel other than 1 or 2 means no passion.
+                switch ( passionLevel )
                 {
-                    SkillDef current = enumerator.Current;
-                    int levelOfSkill = FinalLevelOfSkill( current, OriginP );
-                    SkillRecord skill = pawn.skills.GetSkill( current );
-                    // The level is set even on totally disabled skills; only enabled skills get
-                    // their xp reset and a passion.
-                    skill.level = levelOfSkill;
-                    if ( skill.TotallyDisabled )
-                        continue;
-                    skill.xpSinceLastLevel = 0f;
-                    // Any passionLevel other than 1 or 2 means no passion.
-                    switch ( passionLevel )
-                    {
-                    case  1:
-                            skill.passion = Passion.Minor;
-                            break;
-                    case  2:
-                            skill.passion = Passion.Major;
-                            break;
-                    default:
-                            skill.passion = Passion.None;
+                case  1:
+                        skill.passion = Passion.Minor;
                         break;
-                    }
+                case  2:
+                        skill.passion = Passion.Major;
+                        break;
+                default:
+                        skill.passion = Passion.None;
+                    break;
                 }
-            } finally {
-                ((IDisposable)enumerator).Dispose();
             }
         }
 
@@ -242,7 +235,7 @@ namespace CyborgMech
 
         static void GenerateInitialHediffs( Pawn pawn )
         {
-            int num = 0;
+            int tries = 0;
             while ( true )
             {
                 // Each pass rebuilds parts and implants from scratch, so only a pawn able to move
@@ -252,10 +245,10 @@ namespace CyborgMech
                 if ( pawn.health.capacities.CapableOf( PawnCapacityDefOf.Moving ) )
                     return;
                 pawn.health.Reset();
-                num++;
+                tries++;
                 // After 81 failed passes it logs an error and gives up, leaving a pawn that may
                 // not be able to move.
-                if ( num > 80 )
+                if ( tries > 80 )
                 {
                     Log.Error( "Could not generate old age injuries that allow pawn to move: " + pawn );
                     return;

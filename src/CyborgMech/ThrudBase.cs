@@ -23,7 +23,6 @@ namespace CyborgMech
         {
 
             List<Gizmo> directCombine = new List<Gizmo>();
-            Command_Target TargetCommand = new Command_Target();
             Command_Action StartCharge = new Command_Action();
 
 
@@ -81,14 +80,13 @@ namespace CyborgMech
 
         public override IEnumerable<FloatMenuOption> GetFloatMenuOptions(Pawn selPawn)
         {
-            var eh = this;
             {
 
                 Action action = delegate
                 {
                     // Drafting is turned off before the manning job is ordered.
                     selPawn.drafter.Drafted = false;
-                    Job job = new Job(JobDefOf.ManTurret, (TargetInfo)eh);
+                    Job job = new Job(JobDefOf.ManTurret, this);
                     selPawn.drafter.TakeOrderedJob(job);
                 };
 
@@ -155,7 +153,7 @@ namespace CyborgMech
                         {
                             IntVec3 RandomPos = this.Position.RandomAdjacentCell8Way();
 
-                            MoteThrower.ThrowLightningGlow(RandomPos.ToVector3() + new Vector3(0, 1, 0), ChargeCount * (float)0.0007);
+                            MoteThrower.ThrowLightningGlow(RandomPos.ToVector3() + new Vector3(0, 1, 0), ChargeCount * 0.0007f);
 
                         }
 
@@ -187,7 +185,7 @@ namespace CyborgMech
                     {
                         isCharging = false;
                         ChargeCount = 0;
-                        compPowerTrader.PowerOutput = (float)-150;
+                        compPowerTrader.PowerOutput = -150f;
 
                     }
 
