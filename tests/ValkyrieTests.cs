@@ -157,16 +157,16 @@ namespace Tests
         }
 
         [Fact]
-        public void FindAlterFor_gives_the_nearest_usable_casket_of_the_travellers_faction_or_null()
+        public void FindAltarFor_gives_the_nearest_usable_casket_of_the_travellers_faction_or_null()
         {
             World.Fresh();
             World.Run("pawn Colonist 10 10 colony", "spawn SacrificeCasket 14 10", "spawn SacrificeCasket 20 10", "spawn SacrificeCasket 16 10 Pirate");
             var p = (Pawn)World.Thing(1);
-            Assert.Same(World.Thing(2), ValkyrieHelmet.ValkyrieUtility.FindAlterFor(p, p, false, false, false));
+            Assert.Same(World.Thing(2), ValkyrieHelmet.ValkyrieUtility.FindAltarFor(p, p, false, false, false));
             World.Thing(2).SetForbidden(true);
-            Assert.Same(World.Thing(3), ValkyrieHelmet.ValkyrieUtility.FindAlterFor(p, p, false, false, false));
+            Assert.Same(World.Thing(3), ValkyrieHelmet.ValkyrieUtility.FindAltarFor(p, p, false, false, false));
             World.Thing(3).SetForbidden(true);
-            Assert.Null(ValkyrieHelmet.ValkyrieUtility.FindAlterFor(p, p, false, false, false));
+            Assert.Null(ValkyrieHelmet.ValkyrieUtility.FindAltarFor(p, p, false, false, false));
         }
     }
 }

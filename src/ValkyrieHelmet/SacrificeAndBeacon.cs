@@ -137,13 +137,13 @@ namespace ValkyrieHelmet
                 // the reward; for example, 2900 plus 250 gives 3150.
                 if (this.SacrificeCount >= 3000f)
                 {
-                    Thing thing = ThingMaker.MakeThing(ThingDef.Named("ValkyrieHelmet"));
-                    thing.TryGetComp<CompQuality>().SetQuality(QualityUtility.RandomTraderItemQuality());
-                    Thing thing1 = ThingMaker.MakeThing(ThingDef.Named("ValkyrieArmor"));
-                    thing1.TryGetComp<CompQuality>().SetQuality(QualityUtility.RandomTraderItemQuality());
+                    Thing helmet = ThingMaker.MakeThing(ThingDef.Named("ValkyrieHelmet"));
+                    helmet.TryGetComp<CompQuality>().SetQuality(QualityUtility.RandomTraderItemQuality());
+                    Thing armor = ThingMaker.MakeThing(ThingDef.Named("ValkyrieArmor"));
+                    armor.TryGetComp<CompQuality>().SetQuality(QualityUtility.RandomTraderItemQuality());
                     List<Thing> DroppedItem = new List<Thing>(2);
-                    DroppedItem.Add(thing1);
-                    DroppedItem.Add(thing);
+                    DroppedItem.Add(armor);
+                    DroppedItem.Add(helmet);
                     DropPodUtility.DropThingsNear(this.Position, DroppedItem, 110, true, false, true);
                     // The 2000 blunt damage is meant to destroy the casket, so the reward can be
                     // earned only once.
@@ -204,7 +204,7 @@ namespace ValkyrieHelmet
                 // The countdown counts ticks after launch: smoke until tick 300, a rising flare
                 // from 300 to 700, and the outcome at 700.
                 countdown++;
-                Thing thing = ThingMaker.MakeThing(ThingDef.Named("flare"));
+                Thing flare = ThingMaker.MakeThing(ThingDef.Named("flare"));
                 if (countdown < 300f)
                 {
                     MoteThrower.ThrowSmoke(Position.ToVector3(), 10f);
@@ -214,7 +214,7 @@ namespace ValkyrieHelmet
                 {
                     // The flare climbs one third of a cell per tick, so it is about 133 cells up
                     // by tick 700.
-                    thing.DrawAt(Position.ToVector3() +new Vector3(0f,10f,(countdown - 300f) / 3));
+                    flare.DrawAt(Position.ToVector3() +new Vector3(0f,10f,(countdown - 300f) / 3));
                     MoteThrower.ThrowLightningGlow(Position.ToVector3() + new Vector3(0f,2f, (countdown - 300f) / 3), 1.5f);
                     // Fire is spawned next to the beacon on every tick of the flight phase.
                     GenSpawn.Spawn(ThingDefOf.Fire, Position.RandomAdjacentCell8Way());

@@ -16,7 +16,6 @@ namespace ValkyrieHelmet
         public override IEnumerable<Gizmo> GetGizmos()
         {
             var gizmo = new List<Gizmo>();
-            var target = new Command_Target();
             var cmd_Action = new Command_Action();
 
             if (Chargable && !isCharging)
@@ -77,10 +76,10 @@ namespace ValkyrieHelmet
                 // stopping at the first impassable cell so it never lands inside a wall.
                 for (var i = 1; i < 3; i++)
                 {
-                    var vector3 = mannableComp.ManningPawn.Position +
+                    var pushCell = mannableComp.ManningPawn.Position +
                                   new IntVec3(1, 0, 0).RotatedBy(Rotation);
-                    if (vector3.Impassable()) break;
-                    mannableComp.ManningPawn.Position = vector3;
+                    if (pushCell.Impassable()) break;
+                    mannableComp.ManningPawn.Position = pushCell;
                 }
 
                 // Ending the job makes the pushed pawn stop crewing instead of walking straight

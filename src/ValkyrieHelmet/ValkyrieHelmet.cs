@@ -24,7 +24,7 @@ namespace ValkyrieHelmet {
         public bool refreshIsNecessary = false;//储存读档后光源配置
         private bool blinkable = false;//判定冲刺是否可用
         private int cooldown = 0;//进入冷却时的计时器
-        private int CD2 = 0;//可换武器
+        private int switchCooldown = 0;//可换武器
         public bool hasarmor = false;//检查装备
         public ThingWithComps OriginEquipment = null;
         public ThingDef OriGunDef = null;
@@ -54,9 +54,9 @@ namespace ValkyrieHelmet {
             Blink.activateSound = SoundDefOf.Click;
             Blink.groupKey = 887767441;
             Command_Action SwitchWeapon = new Command_Action();
-            // CD2 is incremented only while below BlinkCD, so it can rise past SwitchCD; any value
-            // from SwitchCD up to BlinkCD keeps the swap available.
-            if (CD2 >= SwitchCD) {
+            // switchCooldown is incremented only while below BlinkCD, so it can rise past SwitchCD;
+            // any value from SwitchCD up to BlinkCD keeps the swap available.
+            if (switchCooldown >= SwitchCD) {
                 SwitchWeapon.icon = ValkyrieHelmet.UIS;
                 SwitchWeapon.defaultDesc = "SwitchWeapon".Translate();
                 SwitchWeapon.defaultLabel = "SwitchWeapon".Translate();
@@ -95,7 +95,7 @@ namespace ValkyrieHelmet {
             if (OriginEquipment != null) {
                 wearer.equipment.AddEquipment(OriginEquipment);
             };
-            CD2 = 0;
+            switchCooldown = 0;
         }
 
         //替换武器系统结束
@@ -119,22 +119,20 @@ namespace ValkyrieHelmet {
                         JobGiver_DoLovin jobGiver_DoLovin = new JobGiver_DoLovin();
                         ThinkResult thinkResult = jobGiver_DoLovin.TryIssueJobPackage(wearer);
                         wearer.jobs.StartJob(thinkResult.Job, JobCondition.None, null, false, true);
-                        float num = 1.5f;
-                        num = Rand.Gaussian(num, 0.3f);
-                        if (num < 0.5f) {
-                            num = 0.5f;
+                        float factor = 1.5f;
+                        factor = Rand.Gaussian(factor, 0.3f);
+                        if (factor < 0.5f) {
+                            factor = 0.5f;
                         }
                         // The Gaussian draw scales 2500 ticks: 1.5 gives 3750, and the floor of 0.5
                         // gives 1250.
-                        wearer.mindState.canLovinTick = Find.TickManager.TicksGame + (int)(num * 2500 * 1);
+                        wearer.mindState.canLovinTick = Find.TickManager.TicksGame + (int)(factor * 2500);
                     };
                 };
             } else {
                 if (wearer != null) {
                     if (wearer.Downed) {
-                        var pawnMap = Find.MapPawns;
-                        IEnumerable<Pawn> friendPawnList = pawnMap.AllPawns;
-                        foreach (Pawn pawn in friendPawnList) {
+                        foreach (Pawn pawn in Find.MapPawns.AllPawns) {
                             // A downed wearer being kidnapped by someone within 1.5 cells is
                             // killed and stripped on the spot.
                             if (pawn != wearer && pawn.Position.InHorDistOf(wearer.Position, 1.5f)) {
@@ -196,7 +194,7 @@ namespace ValkyrieHelmet {
                             }
                         }
                         //检测冷却状态
-                        if (CD2 < BlinkCD) { CD2++; }
+                        if (switchCooldown < BlinkCD) { switchCooldown++; }
                         ;
                         // The dash cooldown is held while a dash is armed but not yet spent.
                         if (cooldown < BlinkCD && !blinkable) { cooldown++; };
@@ -221,13 +219,13 @@ namespace ValkyrieHelmet {
             // runs from 1 to one below the limit.
             if (direct.x + direct.z == 1 || direct.x + direct.z == -1) { maxRangeBlinkCanReach = 6; };
             for (int i = 1; i < maxRangeBlinkCanReach; i++) {
-                IntVec3 intVec2 = wearer.Position + direct;
+                IntVec3 nextCell = wearer.Position + direct;
                 // Moves stop at the first impassable cell, so a dash may cover fewer cells or
                 // none.
-                if (GenGrid.Impassable(intVec2)) {
+                if (GenGrid.Impassable(nextCell)) {
                     break;
                 };
-                wearer.Position = intVec2;
+                wearer.Position = nextCell;
             }
             // Ending the job drops the path the wearer was following before the teleport.
             wearer.jobs.EndCurrentJob(JobCondition.InterruptForced);

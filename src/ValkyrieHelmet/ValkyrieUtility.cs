@@ -45,10 +45,10 @@ namespace ValkyrieHelmet
             /// reserve and that belongs to the traveler's faction, is not forbidden to it and is
             /// not burning; returns null when there is none.
             /// </summary>
-            public static Sacrifice FindAlterFor(Pawn sleeper, Pawn traveler, bool sleeperWillBePrisoner, bool checkSocialProperness, bool forceCheckMedBed)
+            public static Sacrifice FindAltarFor(Pawn sleeper, Pawn traveler, bool sleeperWillBePrisoner, bool checkSocialProperness, bool forceCheckMedBed)
             {
-            Sacrifice alter;
-            Predicate<Thing> MADValidator = delegate(Thing t)
+            Sacrifice altar;
+            Predicate<Thing> casketValidator = delegate(Thing t)
             {
                 
                 // The reserve check runs first so the remaining tests apply only to caskets the
@@ -57,18 +57,12 @@ namespace ValkyrieHelmet
                 {
                     return false;
                 }
-                alter = (Sacrifice)t;
-                return alter.Faction==traveler.Faction && !alter.IsForbidden(traveler) && !alter.IsBurning();
+                altar = (Sacrifice)t;
+                return altar.Faction==traveler.Faction && !altar.IsForbidden(traveler) && !altar.IsBurning();
                 
             };
-            Predicate<Thing> validator = ((Thing b) => MADValidator(b));        
-            alter = (Sacrifice)GenClosest.ClosestThingReachable(sleeper.Position, ThingRequest.ForDef(DefDatabase<ThingDef>.GetNamed("SacrificeCasket")), PathEndMode.OnCell, TraverseParms.For(traveler, Danger.Some, TraverseMode.PassDoors, false), 9999f, validator, null, -1, false);
-            if (alter!= null)
-            {
-                return alter;
-            }
-
-            return null;
+            altar = (Sacrifice)GenClosest.ClosestThingReachable(sleeper.Position, ThingRequest.ForDef(DefDatabase<ThingDef>.GetNamed("SacrificeCasket")), PathEndMode.OnCell, TraverseParms.For(traveler, Danger.Some, TraverseMode.PassDoors, false), 9999f, casketValidator, null, -1, false);
+            return altar;
             }
         }
     }
